@@ -24,7 +24,7 @@ public sealed class ElevatedHelperTests
 
             var log = Path.Combine(dir, "wg.log");
             var pid = await runner.StartProcessAsync("/bin/sh", "-c \"echo started in $(pwd)\"", dir, log);
-            using (var started = Process.GetProcessById(pid)) await started.WaitForExitAsync();
+            Assert.True(pid > 0);
             await WaitUntilAsync(() => File.Exists(log) && File.ReadAllText(log).Contains("started in " + dir));
 
             // An image name that only this test uses.

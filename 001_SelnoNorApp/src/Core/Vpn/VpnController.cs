@@ -109,9 +109,9 @@ public sealed class VpnController : ObservableObject, IDisposable
         {
             State = VpnConnectionState.Error;
             ActiveServer = null;
-            // The message says timeout only when the caller's token was cancelled; the internal
-            // 90-second deadline reports the underlying exception text.
-            throw new VpnException(ct.IsCancellationRequested
+            // A cancellation, by the caller's token or the 90-second deadline, is reported as a
+            // timeout.
+            throw new VpnException(ct.IsCancellationRequested || ex is OperationCanceledException
                 ? "Подключение прервано по таймауту."
                 : ex.Message);
         }
