@@ -87,13 +87,13 @@ public sealed class ApiService
 
     /// <summary>
     /// PATCH has no JSON extension in the HttpClient helpers used here, so the body is serialized
-    /// by hand. Json.Options is not passed, so the property naming may differ from the other verbs.
+    /// by hand.
     /// </summary>
     private async Task<TResponse> PatchAsync<TBody, TResponse>(string path, TBody body)
     {
         using var req = new HttpRequestMessage(HttpMethod.Patch, path)
         {
-            Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")
+            Content = new StringContent(JsonSerializer.Serialize(body, Json.Options), Encoding.UTF8, "application/json")
         };
         using var resp = await _http.SendAsync(req);
         return await ReadAsync<TResponse>(resp);
