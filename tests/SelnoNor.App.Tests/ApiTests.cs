@@ -2,6 +2,7 @@ using SelnoNor.App.Core.Apps;
 using SelnoNor.App.Core.Network;
 using SelnoNor.App.Core.Update;
 using SelnoNor.App.Core.Vpn;
+using SelnoNor.App.Ui.Auth;
 using SelnoNor.App.Ui.Split;
 using SelnoNor.App.Ui.Subscription;
 using SelnoNor.App.Ui.Update;
@@ -25,6 +26,15 @@ public sealed class StubFixture : IAsyncLifetime
     }
 
     public Task DisposeAsync() => Stub.App.StopAsync();
+
+    /// <summary>Waits for the next target that xdg-open records after the given count of lines.</summary>
+    public async Task<string> NextOpenedAsync(int seen)
+    {
+        for (var i = 0; i < 50 && OpenedCount() <= seen; i++) await Task.Delay(100);
+        return File.ReadLines(OpenedLog).ElementAt(seen);
+    }
+
+    public int OpenedCount() => File.Exists(OpenedLog) ? File.ReadLines(OpenedLog).Count() : 0;
 
     /// <summary>An AppContainer whose config folder is the given one, or a new one.</summary>
     public static AppContainer NewContainer(AppContainer? sameFolderAs = null)
@@ -64,6 +74,33 @@ public sealed class ApiTests(StubFixture fixture)
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => restarted.AuthRepository.LoginAsync(email, "wrong"));
         Assert.Equal("Неверный email или пароль", ErrorParser.Message(ex));
         Assert.False(await StubFixture.NewContainer().AuthRepository.EnsureSessionAsync());
+    }
+
+    [Fact]
+    public async Task SignInScreenRegistersThenLogsInAndSendsNothingWhenEmpty()
+    {
+        using var container = StubFixture.NewContainer();
+        var email = $"{Guid.NewGuid():N}@example.test";
+        var vm = new AuthViewModel(container.AuthRepository) { Email = email };
+        var loggedIn = 0;
+        vm.LoggedIn += () => loggedIn++;
+
+        await vm.SubmitAsync();
+        Assert.Equal("Введите email и пароль", vm.Error);
+        Assert.Equal(0, loggedIn);
+
+        vm.Password = "secret1";
+        vm.SwitchModeCommand.Execute(null);
+        await vm.SubmitAsync();
+        await container.AuthRepository.LogoutAsync();
+
+        vm.SwitchModeCommand.Execute(null);
+        Assert.Equal(AuthMode.Login, vm.Mode);
+        await vm.SubmitAsync();
+        Assert.Null(vm.Error);
+        Assert.Equal(2, loggedIn);
+        Assert.True(await container.AuthRepository.IsLoggedInAsync());
+        Assert.Equal(email, (await container.ProfileRepository.MeAsync()).Email);
     }
 
     [Fact]
@@ -145,8 +182,9 @@ public sealed class ApiTests(StubFixture fixture)
         Assert.Equal("Нет активной подписки", vm.StatusTitle);
         Assert.NotEmpty(vm.Plans);
 
+        var seen = fixture.OpenedCount();
         await vm.PurchaseAsync(vm.Plans[0]);
-        var paymentUrl = File.ReadLines(fixture.OpenedLog).Last();
+        var paymentUrl = await fixture.NextOpenedAsync(seen);
         Assert.Contains("/pay/", paymentUrl);
         await vm.RestoreAsync();
         Assert.Equal("Нет активной подписки", vm.StatusTitle);
@@ -173,9 +211,10 @@ public sealed class ApiTests(StubFixture fixture)
         var vm = new UpdateViewModel(release, checker);
         var ready = false;
         vm.UpdateReady += () => ready = true;
+        var seen = fixture.OpenedCount();
         await vm.DownloadAndRunAsync();
         Assert.True(ready);
-        Assert.Equal(installer, File.ReadAllBytes(File.ReadLines(fixture.OpenedLog).Last()));
+        Assert.Equal(installer, File.ReadAllBytes(await fixture.NextOpenedAsync(seen)));
 
         // A newer release replaces the file the older one pointed to.
         fixture.Stub.PublishRelease("99.2.0", installer);

@@ -1,8 +1,83 @@
+using System.Collections.ObjectModel;
 using System.Windows.Media;
 using SelnoNor.App.Core.Network;
+using SelnoNor.App.Data;
 using SelnoNor.App.Infrastructure;
 
 namespace SelnoNor.App.Ui.Servers;
+
+/// <summary>
+/// Страница «Серверы»: заголовок страны, затем её серверы; после загрузки у каждого сервера
+/// измеряется пинг. Выбранный сервер передаётся главному окну событием ServerChosen.
+/// </summary>
+public sealed class ServersViewModel : ObservableObject
+{
+    private readonly ServersRepository _servers;
+    private bool _loading;
+    private string? _error;
+    private object? _selectedItem;
+
+    public ServersViewModel(ServersRepository servers) => _servers = servers;
+
+    /// <summary>CountryHeaderVm and ServerRowVm items, in the order the view lists them.</summary>
+    public ObservableCollection<object> Items { get; } = new();
+
+    public bool Loading { get => _loading; set => SetProperty(ref _loading, value); }
+    public string? Error { get => _error; set => SetProperty(ref _error, value); }
+
+    public event Action<VpnServerDto>? ServerChosen;
+
+    public object? SelectedItem
+    {
+        get => _selectedItem;
+        set
+        {
+            if (SetProperty(ref _selectedItem, value) && value is ServerRowVm row)
+                ServerChosen?.Invoke(row.Server);
+        }
+    }
+
+    public async Task LoadAsync()
+    {
+        if (Loading) return;
+        Loading = true;
+        Error = null;
+        try
+        {
+            var rows = new List<ServerRowVm>();
+            Items.Clear();
+            foreach (var group in await _servers.GroupsAsync())
+            {
+                Items.Add(new CountryHeaderVm { Country = group.Country, FlagEmoji = group.FlagEmoji });
+                foreach (var server in group.Servers)
+                {
+                    var row = ServerRowVm.From(server);
+                    rows.Add(row);
+                    Items.Add(row);
+                }
+            }
+            await Task.WhenAll(rows.Select(MeasureAsync));
+        }
+        catch (Exception ex)
+        {
+            Error = ErrorParser.Message(ex);
+        }
+        finally
+        {
+            Loading = false;
+        }
+    }
+
+    private async Task MeasureAsync(ServerRowVm row)
+    {
+        row.Measuring = true;
+        await _servers.PingAsync(row.Server);
+        var measured = ServerRowVm.From(row.Server);
+        row.PingText = measured.PingText;
+        row.PingBrush = measured.PingBrush;
+        row.Measuring = false;
+    }
+}
 
 public sealed class CountryHeaderVm
 {

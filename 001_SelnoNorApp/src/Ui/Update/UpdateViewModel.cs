@@ -50,9 +50,7 @@ public sealed class UpdateViewModel : ObservableObject
         _release = release;
         _checker = checker;
 
-        // With a zero or unknown size FormatMb returns empty, leaving a trailing " · " in the
-        // title.
-        VersionTitle = "SelnoNor " + release.Version + " · " + FormatMb(release.SizeBytes);
+        VersionTitle = "SelnoNor " + release.Version + (release.SizeBytes > 0 ? " · " + FormatMb(release.SizeBytes) : "");
         Notes = string.IsNullOrWhiteSpace(release.Notes)
             ? "Вышла новая версия SelnoNor. Рекомендуем обновиться — так вы получите последние исправления и улучшения."
             : release.Notes;
