@@ -153,11 +153,14 @@ public sealed class StubApi
         });
         user.MapPut("/users/me/device", (HttpContext ctx, DeviceBody body) =>
         {
-            Caller(ctx).DeviceId = body.DeviceId;
+            lock (_lock) Caller(ctx).DeviceId = body.DeviceId;
             return Results.Json(new { ok = true });
         });
         user.MapGet("/users/me/blacklist", (HttpContext ctx) => Caller(ctx).Blacklist);
-        user.MapPut("/users/me/blacklist", (HttpContext ctx, BlacklistBody body) => Caller(ctx).Blacklist = body.Items ?? []);
+        user.MapPut("/users/me/blacklist", (HttpContext ctx, BlacklistBody body) =>
+        {
+            lock (_lock) return Caller(ctx).Blacklist = body.Items ?? [];
+        });
 
         user.MapGet("/servers", (HttpContext ctx) => Groups.Select(g => new
         {

@@ -34,18 +34,7 @@ public sealed class ApiClient : IDisposable
     /// Обновляет сессию по сохранённому refresh-токену. False, если его нет (LoginRequired) или
     /// сервер его отверг (токены стёрты, SessionExpired); сетевые ошибки пробрасываются.
     /// </summary>
-    public async Task<bool> RefreshAsync()
-    {
-        await _refreshLock.WaitAsync();
-        try
-        {
-            return await RefreshLockedAsync();
-        }
-        finally
-        {
-            _refreshLock.Release();
-        }
-    }
+    public async Task<bool> RefreshAsync() => await RefreshAfterAsync(await _tokens.AccessTokenAsync());
 
     /// <summary>Requests that hit 401 together share one refresh: a token newer than the refused one is used as is.</summary>
     private async Task<bool> RefreshAfterAsync(string? refusedAccessToken)
