@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using System.Text;
 
 namespace SelnoNor.App.Core.Vpn;
 
@@ -107,11 +106,13 @@ public sealed class WfpSplitTunnel : IDisposable
     /// </summary>
     private ulong AddBlockFilter(Guid layer, string exePath)
     {
+        // The condition holds a pointer to the app-id blob, so both must outlive the add call.
+        var appIdRc = FwpmGetAppIdFromFileName0(exePath, out var blobPtr);
+        if (appIdRc != 0)
+        {
+            throw new InvalidOperationException($"FwpmGetAppIdFromFileName0 завершился с ошибкой 0x{appIdRc:X8} (приложение {exePath})");
+        }
         var namePtr = Marshal.StringToHGlobalUni("SelnoNor split: " + Path.GetFileName(exePath));
-        var appIdPtr = AllocAppIdBlobData(exePath, out var appIdSize);
-        // The blob holds a pointer to the app-id bytes, and the condition holds a pointer to the
-        // blob, so all three must outlive the add call.
-        var blobPtr = AllocStruct(new FwpByteBlob0 { Size = appIdSize, Data = appIdPtr });
 
         var conditionPtr = AllocStruct(new FwpmFilterCondition0
         {
@@ -120,21 +121,16 @@ public sealed class WfpSplitTunnel : IDisposable
             ConditionValue = new FwpValue0 { Type = FwpByteBlob, Value = ToUlong(blobPtr) },
         });
 
-        var weightPtr = AllocStruct(new FwpValue0
-        {
-            Type = FwpUInt64,
-            Value = BlockWeight,
-        });
+        var weightPtr = AllocStruct(BlockWeight);
 
         var filter = new FwpmFilter0
         {
             FilterKey = Guid.NewGuid(),
             DisplayData = new FwpmDisplayData0 { Name = namePtr, Description = IntPtr.Zero },
             ProviderKey = IntPtr.Zero,
-            ProviderData = IntPtr.Zero,
             LayerKey = layer,
             SubLayerKey = SubLayerUniversal,
-            Weight = weightPtr,
+            Weight = new FwpValue0 { Type = FwpUInt64, Value = ToUlong(weightPtr) },
             NumFilterConditions = 1,
             FilterCondition = conditionPtr,
             Action = new FwpmAction0 { Type = FwpActionBlock, FilterType = Guid.Empty },
@@ -152,25 +148,10 @@ public sealed class WfpSplitTunnel : IDisposable
         finally
         {
             Marshal.FreeHGlobal(namePtr);
-            Marshal.FreeHGlobal(appIdPtr);
-            Marshal.FreeHGlobal(blobPtr);
+            FwpmFreeMemory0(ref blobPtr);
             Marshal.FreeHGlobal(conditionPtr);
             Marshal.FreeHGlobal(weightPtr);
         }
-    }
-
-    /// <summary>
-    /// Returns an HGlobal buffer that the caller must free; size includes the terminator, so
-    /// "a.exe" gives 12 bytes.
-    /// </summary>
-    private static IntPtr AllocAppIdBlobData(string exePath, out uint size)
-    {
-        // Полный путь приложения в UTF-16 с нулевым терминатором.
-        var data = Encoding.Unicode.GetBytes(exePath + "\0");
-        var ptr = Marshal.AllocHGlobal(data.Length);
-        Marshal.Copy(data, 0, ptr, data.Length);
-        size = (uint)data.Length;
-        return ptr;
     }
 
     /// <summary>
@@ -208,25 +189,34 @@ public sealed class WfpSplitTunnel : IDisposable
     [DllImport("fwpmu.dll", EntryPoint = "FwpmEngineClose0", SetLastError = true)]
     private static extern uint FwpmEngineClose0(IntPtr engineHandle);
 
+    /// <summary>The FWP_BYTE_BLOB that ALE_APP_ID matches; freed with FwpmFreeMemory0.</summary>
+    [DllImport("fwpmu.dll", EntryPoint = "FwpmGetAppIdFromFileName0", SetLastError = true)]
+    private static extern uint FwpmGetAppIdFromFileName0(
+        [MarshalAs(UnmanagedType.LPWStr)] string fileName,
+        out IntPtr appId);
+
+    [DllImport("fwpmu.dll", EntryPoint = "FwpmFreeMemory0", SetLastError = true)]
+    private static extern void FwpmFreeMemory0(ref IntPtr p);
+
     // ---------------- WFP-определения ----------------
 
-    private static readonly Guid LayerAleAuthConnectV4 = new("0c66cd2e-e3e9-42e3-b774-2f45e69dc82d");
-    private static readonly Guid LayerAleAuthConnectV6 = new("2a59c8c1-0f8f-401d-b92e-14cb9a44a418");
+    private static readonly Guid LayerAleAuthConnectV4 = new("c38d57d1-05a7-4c33-904f-7fbceee60e82");
+    private static readonly Guid LayerAleAuthConnectV6 = new("4a72393b-319f-44bc-84c3-ba54dcb3b6b4");
 
-    private static readonly Guid SubLayerUniversal = new("eebecc03-ced4-4380-819a-273439e0c2b6");
-    private static readonly Guid ConditionAleAppId = new("c400d067-3e1f-4401-8ac4-1c9d5c5b7e9a");
+    private static readonly Guid SubLayerUniversal = new("eebecc03-ced4-4380-819a-2734397b2b74");
+    private static readonly Guid ConditionAleAppId = new("d78e1e87-8644-4ea5-9437-d809ecefc971");
 
     private const uint RpcCAuthnWinnt = 10;
 
-    private const uint FwpActionBlock = 0x00002001;
+    private const uint FwpActionBlock = 0x00001001;
 
     private const uint FwpUInt64 = 0x00000004;
-    private const uint FwpByteBlob = 0x0000000D;
+    private const uint FwpByteBlob = 0x0000000C;
 
     private const uint FwpMatchEqual = 0;
 
     /// <summary>
-    /// The filter weight is passed as a 64-bit value through an FwpValue0 of type UINT64.
+    /// The filter weight is a 64-bit value; an FwpValue0 of type UINT64 holds a pointer to it.
     /// </summary>
     private const ulong BlockWeight = 0xFFFFFFFFUL;
 
@@ -267,16 +257,19 @@ public sealed class WfpSplitTunnel : IDisposable
         public FwpmDisplayData0 DisplayData;
         public uint Flags;
         public IntPtr ProviderKey;
-        public IntPtr ProviderData;
+        public FwpByteBlob0 ProviderData;
         public Guid LayerKey;
         public Guid SubLayerKey;
-        public IntPtr Weight;
+        public FwpValue0 Weight;
         public uint NumFilterConditions;
         public IntPtr FilterCondition;
         public FwpmAction0 Action;
+        // The rawContext/providerContextKey union: 16 bytes at an 8-byte boundary.
         public ulong RawContext;
-        public IntPtr Reserved1;
-        public IntPtr Reserved2;
+        public ulong ProviderContextKeyRest;
+        public IntPtr Reserved;
+        public ulong FilterId;
+        public FwpValue0 EffectiveWeight;
     }
 
     private struct FwpmFilterCondition0
