@@ -67,11 +67,11 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // Корректно завершить работу главного окна (VPN) перед выходом.
+        // Разорвать VPN перед выходом. Shutdown закрывает окна до OnExit, и к этому моменту
+        // _mainWindow уже сброшен, поэтому туннель рвёт сам контроллер, вне потока UI.
         _isQuitting = true; // чтобы OnMainWindowClosing не перехватил Closing при завершении
         DisposeTrayIcon();
-        if (_mainWindow is not null)
-            RunSync(_mainWindow.ShutdownAsync());
+        RunSync(Task.Run(Container.VpnController.TeardownAsync));
         // Unsubscribe before disposing the container so a late session event cannot reopen the
         // sign-in window during exit.
         Container.ApiClient.SessionEventRaised -= OnSessionEvent;
@@ -267,7 +267,7 @@ public partial class App : Application
         _isQuitting = true;
         DisposeTrayIcon();
         Shutdown();
-        // OnExit вызовет ShutdownAsync главного окна.
+        // OnExit разорвёт VPN.
     }
 
     private static System.Drawing.Icon LoadAppIcon()

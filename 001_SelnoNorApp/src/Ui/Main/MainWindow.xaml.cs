@@ -43,12 +43,12 @@ public partial class MainWindow : Window
         ErrorText.Text = "";
         try
         {
+            // The subscription status comes before the pings, which can take minutes.
+            await _vpn.InitAsync();
             await _servers.LoadAsync();
             var selectedId = await _container.ServersRepository.SelectedServerIdAsync();
             var selected = _servers.Items.OfType<ServerRowVm>().FirstOrDefault(r => r.Server.Id == selectedId);
             if (selected is not null) _vpn.ApplyServer(selected.Server);
-
-            await _vpn.InitAsync();
 
             EmailText.Text = (await _container.ProfileRepository.MeAsync()).Email;
             ReferralText.Text = (await _container.ProfileRepository.ReferralAsync()).Code;
@@ -61,11 +61,6 @@ public partial class MainWindow : Window
             ErrorText.Text = ErrorParser.Message(ex);
         }
     }
-
-    /// <summary>
-    /// Runs off the UI thread: App.OnExit blocks the dispatcher on this task.
-    /// </summary>
-    public Task ShutdownAsync() => Task.Run(_vpn.TeardownAsync);
 
     private async void OnServerChosen(VpnServerDto server)
     {
