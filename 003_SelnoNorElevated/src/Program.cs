@@ -3,6 +3,7 @@ using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
+using SelnoNor.App.Core.Vpn;
 
 namespace SelnoNor.Elevated;
 
@@ -13,6 +14,9 @@ namespace SelnoNor.Elevated;
 /// </summary>
 internal static class Program
 {
+    /// <summary>The split-tunnel filters live as long as the helper; each split request replaces them.</summary>
+    private static readonly WfpSplitTunnel SplitTunnel = new();
+
     private static int Main(string[] args)
     {
         if (args.Length != 2 || args[0] != "serve" || !int.TryParse(args[1], out var parentPid))
@@ -31,15 +35,20 @@ internal static class Program
         // Serves until the parent process exits.
         Task.WhenAny(parent.WaitForExitAsync(), ServeAsync("SelnoNorElevated." + parentPid))
             .GetAwaiter().GetResult();
+        SplitTunnel.Clear();
         return 0;
     }
 
     private static async Task ServeAsync(string pipeName)
     {
+        var next = CreatePipe(pipeName, first: true);
         while (true)
         {
-            await using var pipe = CreatePipe(pipeName);
+            await using var pipe = next;
             await pipe.WaitForConnectionAsync();
+            // The next instance listens before this one closes, so a client that connects in
+            // between waits for it instead of being reset.
+            next = CreatePipe(pipeName, first: false);
             try
             {
                 using var reader = new StreamReader(pipe, Encoding.UTF8, false, 4096, leaveOpen: true);
@@ -54,16 +63,17 @@ internal static class Program
         }
     }
 
-    private static NamedPipeServerStream CreatePipe(string pipeName)
+    private static NamedPipeServerStream CreatePipe(string pipeName, bool first)
     {
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
         // The app runs unelevated as the same user; the default pipe DACL would give it read access only.
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
-            PipeOptions.Asynchronous, 0, 0, security);
+        // One helper serves the pipe: a second one started for the same app fails on its first instance and exits.
+        return NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous | (first ? PipeOptions.FirstPipeInstance : PipeOptions.None), 0, 0, security);
     }
 
     private static async Task<string> HandleAsync(string request)
@@ -77,12 +87,17 @@ internal static class Program
                 "exec" when parts.Length == 4 => await ExecAsync(Unb64(parts[1]), Unb64(parts[2]), Unb64(parts[3])),
                 "start" when parts.Length == 5 => Start(Unb64(parts[1]), Unb64(parts[2]), Unb64(parts[3]), Unb64(parts[4])),
                 "kill" when parts.Length == 2 => Kill(Unb64(parts[1])),
+                "uapi-set" when parts.Length == 3 => "ok " + B64(await new WgUapiClient(Unb64(parts[1])).SetAsync(Unb64(parts[2]))),
+                "uapi-get" when parts.Length == 2 => "ok " + B64(await new WgUapiClient(Unb64(parts[1])).GetAsync()),
+                "uapi-check" when parts.Length == 3 => "ok " + B64(new WgUapiClient(Unb64(parts[1])).CanConnect(int.Parse(Unb64(parts[2]))).ToString()),
+                "split" => ApplySplitTunnel(parts[1..].Select(Unb64).ToList()),
                 _ => "err 0 " + B64("Неизвестная команда: " + parts[0]),
             };
         }
         catch (Exception ex)
         {
-            return "err 0 " + B64(ex.Message);
+            // Each runner method parses its own reply shape; exec's has four fields.
+            return parts[0] == "exec" ? $"err -1 {B64("")} {B64(ex.Message)}" : "err 0 " + B64(ex.Message);
         }
     }
 
@@ -155,6 +170,12 @@ internal static class Program
             try { process.Kill(true); } catch { }
         }
         return "ok";
+    }
+
+    private static string ApplySplitTunnel(IReadOnlyList<string> apps)
+    {
+        SplitTunnel.Apply(apps);
+        return "ok ";
     }
 
     private static string B64(string value) => Convert.ToBase64String(Encoding.UTF8.GetBytes(value));

@@ -105,6 +105,22 @@ public sealed class ElevatedRunner : IDisposable
         await RequestAsync($"kill {B64(image)}", ct);
     }
 
+    /// <summary>uapi-set: передать конфигурацию в UAPI wireguard-go, вернуть его ответ.</summary>
+    public Task<string> UapiSetAsync(string interfaceName, string configText, CancellationToken ct = default) =>
+        RequestTextAsync($"uapi-set {B64(interfaceName)} {B64(configText)}", ct);
+
+    /// <summary>uapi-get: ответ UAPI wireguard-go на get=1.</summary>
+    public Task<string> UapiGetAsync(string interfaceName, CancellationToken ct = default) =>
+        RequestTextAsync($"uapi-get {B64(interfaceName)}", ct);
+
+    /// <summary>uapi-check: принимает ли UAPI-канал интерфейса соединение.</summary>
+    public async Task<bool> UapiCanConnectAsync(string interfaceName, int timeoutMs = 1000, CancellationToken ct = default) =>
+        await RequestTextAsync($"uapi-check {B64(interfaceName)} {B64(timeoutMs.ToString())}", ct) == bool.TrueString;
+
+    /// <summary>split: заблокировать сеть этим приложениям; пустой список снимает блокировку.</summary>
+    public Task SetSplitTunnelAsync(IReadOnlyList<string> apps, CancellationToken ct = default) =>
+        RequestTextAsync("split" + string.Concat(apps.Select(app => " " + B64(app))), ct);
+
     private async Task<bool> PingAsync()
     {
         // The ping goes through RequestAsync, which calls EnsureAsync again; that call returns
@@ -147,6 +163,16 @@ public sealed class ElevatedRunner : IDisposable
             throw new Vpn.VpnEngineUnavailable("Сбой вспомогательного процесса: " + ex.Message);
         }
         finally { _pipeLock.Release(); }
+    }
+
+    /// <summary>
+    /// The uapi and split replies are "ok &lt;b64 text&gt;"; a failure is "err 0 &lt;b64 error&gt;".
+    /// </summary>
+    private async Task<string> RequestTextAsync(string request, CancellationToken ct)
+    {
+        var parts = (await RequestAsync(request, ct)).Split(' ');
+        if (parts[0] == "ok" && parts.Length == 2) return Unb64(parts[1]);
+        throw new Vpn.VpnEngineUnavailable(parts.Length == 3 ? Unb64(parts[2]) : "Вспомогательный процесс ответил некорректно.");
     }
 
     public void Dispose() { }

@@ -9,15 +9,14 @@ using SelnoNor.App.Core.Update;
 namespace SelnoNor.App.Core.Vpn;
 
 /// <summary>
-/// VPN-движок Windows: wireguard-go (с wintun.dll) запускается через <see cref="ElevatedRunner"/>,
-/// конфигурация передаётся по UAPI (<see cref="WgUapiClient"/>), адрес, DNS, MTU и маршруты
-/// задаются через netsh, исключённые приложения блокирует <see cref="WfpSplitTunnel"/>.
+/// VPN-движок Windows: всё, что требует прав администратора, выполняет <see cref="ElevatedRunner"/>:
+/// запуск wireguard-go (с wintun.dll), конфигурацию по UAPI (<see cref="WgUapiClient"/>), адрес, DNS,
+/// MTU и маршруты через netsh и блокировку исключённых приложений (<see cref="WfpSplitTunnel"/>).
 /// </summary>
 public sealed class WindowsWireGuardEngine : IWireGuardEngine, IDisposable
 {
     private const string WireGuardGoImage = "wireguard-go.exe";
 
-    private readonly WfpSplitTunnel _splitTunnel = new();
     private ElevatedRunner _runner = new();
     private string? _interfaceName;
     /// <summary>netsh arguments of the host route to the server endpoint, while it is in place.</summary>
@@ -50,9 +49,8 @@ public sealed class WindowsWireGuardEngine : IWireGuardEngine, IDisposable
             await _runner.StartProcessAsync(wireGuardGo, spec.InterfaceName, Path.GetDirectoryName(wireGuardGo), LogPath(), ct);
 
             step = "настройка UAPI";
-            using var uapi = new WgUapiClient(spec.InterfaceName);
-            await WaitForInterfaceAsync(uapi, ct);
-            var reply = await uapi.SetAsync(spec.ConfigText, ct);
+            await WaitForInterfaceAsync(spec.InterfaceName, ct);
+            var reply = await _runner.UapiSetAsync(spec.InterfaceName, spec.ConfigText, ct);
             if (!reply.Contains("errno=0"))
                 throw new VpnEngineUnavailable("wireguard-go отклонил конфигурацию: " + reply.Trim());
 
@@ -60,7 +58,7 @@ public sealed class WindowsWireGuardEngine : IWireGuardEngine, IDisposable
             await ConfigureInterfaceAsync(spec, ct);
 
             step = "split-tunnel";
-            _splitTunnel.Apply(spec.ExcludedPackages);
+            await _runner.SetSplitTunnelAsync(spec.ExcludedPackages, ct);
 
             State = VpnConnectionState.Connected;
         }
@@ -97,8 +95,7 @@ public sealed class WindowsWireGuardEngine : IWireGuardEngine, IDisposable
     public async Task<VpnTraffic> GetStatisticsAsync(CancellationToken ct = default)
     {
         if (_interfaceName is null) return new VpnTraffic();
-        using var uapi = new WgUapiClient(_interfaceName);
-        var reply = await uapi.GetAsync(ct);
+        var reply = await _runner.UapiGetAsync(_interfaceName, ct);
 
         long rx = 0, tx = 0, handshake = 0;
         foreach (var line in reply.Split('\n'))
@@ -120,23 +117,21 @@ public sealed class WindowsWireGuardEngine : IWireGuardEngine, IDisposable
     public Task<bool> IsAliveAsync(CancellationToken ct = default)
     {
         if (_interfaceName is null) return Task.FromResult(false);
-        using var uapi = new WgUapiClient(_interfaceName);
-        return Task.FromResult(uapi.CanConnect());
+        return _runner.UapiCanConnectAsync(_interfaceName, ct: ct);
     }
 
     public void Dispose()
     {
-        _splitTunnel.Clear();
         _runner.Dispose();
     }
 
     /// <summary>wireguard-go creates its UAPI pipe once the interface is up; waits up to about 10 s.</summary>
-    private static async Task WaitForInterfaceAsync(WgUapiClient uapi, CancellationToken ct)
+    private async Task WaitForInterfaceAsync(string interfaceName, CancellationToken ct)
     {
         for (var i = 0; i < 50; i++)
         {
             ct.ThrowIfCancellationRequested();
-            if (uapi.CanConnect(200)) return;
+            if (await _runner.UapiCanConnectAsync(interfaceName, 200, ct)) return;
             await Task.Delay(200, ct);
         }
         throw new VpnEngineUnavailable("Интерфейс WireGuard не появился. Проверьте права администратора и попробуйте снова.");
@@ -180,10 +175,10 @@ public sealed class WindowsWireGuardEngine : IWireGuardEngine, IDisposable
     /// <summary>Undoes a connection: split tunnel, endpoint route, wireguard-go (its interface goes with it).</summary>
     private async Task TearDownAsync(CancellationToken ct)
     {
-        _splitTunnel.Clear();
+        await _runner.SetSplitTunnelAsync([], ct);
         if (_endpointRoute is not null)
         {
-            await _runner.ExecAsync("netsh", $"interface ipv4 delete route {_endpointRoute}", ct: ct);
+            await _runner.ExecAsync("netsh", $"interface ipv4 delete route {_endpointRoute} store=active", ct: ct);
             _endpointRoute = null;
         }
         await _runner.KillByNameAsync(WireGuardGoImage, ct);
