@@ -17,7 +17,8 @@ internal static class Program
 
         if (args.Contains("--run", StringComparer.OrdinalIgnoreCase))
         {
-            RemoveAll(installDir);
+            // The temp copy removes the folder that the original found, passed after --run.
+            RemoveAll(args.Length == 2 ? args[1] : installDir);
             return;
         }
 
@@ -38,7 +39,7 @@ internal static class Program
         Process.Start(new ProcessStartInfo
         {
             FileName = copy,
-            Arguments = "--run",
+            ArgumentList = { "--run", installDir },
             UseShellExecute = true
         });
         // The copy waits for this process to leave the install folder for up to 10 s (40 × 250
