@@ -151,6 +151,8 @@ public sealed class ApiTests(StubFixture fixture)
         Assert.Contains("Endpoint = 127.0.0.1:51820", text);
         Assert.True((await container.ServersRepository.DisconnectAsync(online.Id)).Ok);
 
+        // A settings file cut short by a crash is replaced on the next save.
+        File.WriteAllText(Path.Combine(container.DataDirectory, "app_settings.json"), "{\"SelectedServerId\": \"de");
         await container.ServersRepository.SetSelectedServerAsync(online.Id);
         using var restarted = StubFixture.NewContainer(container);
         Assert.Equal(online.Id, await restarted.ServersRepository.SelectedServerIdAsync());

@@ -15,7 +15,12 @@ public sealed class ElevatedHelperTests : IDisposable
     private readonly Process _helper = Process.Start(Path.Combine(AppContext.BaseDirectory, "SelnoNorElevated"),
         $"serve {Environment.ProcessId}");
 
-    public void Dispose() => _helper.Kill();
+    /// <summary>Waits for the exit, so the next test's requests cannot reach this helper.</summary>
+    public void Dispose()
+    {
+        _helper.Kill();
+        _helper.WaitForExit();
+    }
 
     [Fact]
     public async Task RunnerExecutesStartsAndKillsThroughTheHelper()
@@ -81,6 +86,8 @@ public sealed class ElevatedHelperTests : IDisposable
         await using (UapiServer("uapi-test"))
             Assert.True(await runner.UapiCanConnectAsync("uapi-test"));
         Assert.False(await runner.UapiCanConnectAsync("uapi-test", 200));
+        // A missing interface runs into the round trip's deadline, which is the engine's error, not a cancellation.
+        await Assert.ThrowsAsync<VpnEngineUnavailable>(() => new WgUapiClient("uapi-test").GetAsync(timeout: TimeSpan.FromMilliseconds(200)));
 
         // Only .exe paths reach WFP, which Linux does not have.
         await runner.SetSplitTunnelAsync(["/usr/bin/env"]);

@@ -19,14 +19,21 @@ public sealed class VpnTests
         public long? Handshake { get; set; }
         public bool Alive { get; set; } = true;
         public Exception? ConnectError { get; init; }
+        /// <summary>What the statistics query throws, as from an engine that stopped answering.</summary>
+        public Exception? QueryError { get; set; }
         public int Disconnects { get; private set; }
         private long _rx;
-        public VpnConnectionState State => VpnConnectionState.Disconnected;
+        public VpnConnectionState State { get; private set; }
 
-        public Task ConnectAsync(WireGuardTunnelSpec spec, CancellationToken ct) =>
-            ConnectError is null ? Task.CompletedTask : Task.FromException(ConnectError);
-        public Task DisconnectAsync(CancellationToken ct) { Disconnects++; return Task.CompletedTask; }
-        public Task<VpnTraffic> GetStatisticsAsync(CancellationToken ct) => Task.FromResult(new VpnTraffic(_rx += 100, 10, Handshake));
+        public Task ConnectAsync(WireGuardTunnelSpec spec, CancellationToken ct)
+        {
+            if (ConnectError is not null) return Task.FromException(ConnectError);
+            State = VpnConnectionState.Connected;
+            return Task.CompletedTask;
+        }
+        public Task DisconnectAsync(CancellationToken ct) { Disconnects++; State = VpnConnectionState.Disconnected; return Task.CompletedTask; }
+        public Task<VpnTraffic> GetStatisticsAsync(CancellationToken ct) =>
+            QueryError is null ? Task.FromResult(new VpnTraffic(_rx += 100, 10, Handshake)) : Task.FromException<VpnTraffic>(QueryError);
         public Task<bool> IsAliveAsync(CancellationToken ct) => Task.FromResult(Alive);
     }
 
@@ -43,6 +50,13 @@ public sealed class VpnTests
         engine.Alive = false;
         await WaitUntilAsync(() => controller.State == VpnConnectionState.Error);
         Assert.Equal(1, engine.Disconnects);
+
+        // An engine that stops answering while connected is stopped and reported as failed too.
+        engine.Alive = true;
+        await controller.ConnectAsync(Config, PrivateKey, "pub", []);
+        engine.QueryError = new VpnEngineUnavailable("нет ответа");
+        await WaitUntilAsync(() => controller.State == VpnConnectionState.Error);
+        Assert.Equal(2, engine.Disconnects);
     }
 
     [Fact]
@@ -55,6 +69,15 @@ public sealed class VpnTests
         Assert.Contains("рукопожатие", ex.Message);
         Assert.Equal(VpnConnectionState.Error, controller.State);
         Assert.Equal(1, engine.Disconnects);
+
+        // Quitting from Error still reaches the engine.
+        await controller.TeardownAsync();
+        Assert.Equal(2, engine.Disconnects);
+
+        // A tunnel whose handshake query fails is not left up.
+        engine.QueryError = new VpnEngineUnavailable("нет ответа");
+        await Assert.ThrowsAsync<VpnException>(() => controller.ConnectAsync(Config, PrivateKey, "pub", []));
+        Assert.Equal(3, engine.Disconnects);
     }
 
     [Fact]

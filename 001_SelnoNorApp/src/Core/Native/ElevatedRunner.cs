@@ -63,11 +63,12 @@ public sealed class ElevatedRunner : IDisposable
             }
             _started = true;
         }
-        // Polls for up to about 10 s (100 tries, 100 ms apart) until the helper answers the ping.
+        // Polls for up to about 20 s (100 tries, each ping waiting up to 100 ms, 100 ms apart) until
+        // the helper answers the ping.
         for (var i = 0; i < 100; i++)
         {
             ct.ThrowIfCancellationRequested();
-            if (await PingAsync()) return;
+            if (await PingAsync(ct)) return;
             await Task.Delay(100, ct);
         }
         _failed = true;
@@ -121,11 +122,15 @@ public sealed class ElevatedRunner : IDisposable
     public Task SetSplitTunnelAsync(IReadOnlyList<string> apps, CancellationToken ct = default) =>
         RequestTextAsync("split" + string.Concat(apps.Select(app => " " + B64(app))), ct);
 
-    private async Task<bool> PingAsync()
+    private async Task<bool> PingAsync(CancellationToken ct)
     {
+        // A helper that crashed or has not made its pipe yet must not hold the polling loop, so the
+        // pipe connect of one ping waits 100 ms at most.
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(100);
         // The ping goes through RequestAsync, which calls EnsureAsync again; that call returns
         // early because _started is already set.
-        try { return await RequestAsync("ping", CancellationToken.None) == "pong"; }
+        try { return await RequestAsync("ping", timeout.Token) == "pong"; }
         catch { return false; }
     }
 

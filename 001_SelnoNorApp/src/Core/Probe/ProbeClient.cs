@@ -39,7 +39,7 @@ namespace SelnoNor.App.Core.Probe
                         if (best == null || elapsed < best) best = elapsed;
                     }
                 }
-                catch
+                catch when (!ct.IsCancellationRequested)
                 {
                 }
             }
@@ -64,7 +64,7 @@ namespace SelnoNor.App.Core.Probe
                 var bps = total * 8.0;
                 return bps / 1_048_576.0 / seconds;
             }
-            catch
+            catch when (!ct.IsCancellationRequested)
             {
                 return null;
             }

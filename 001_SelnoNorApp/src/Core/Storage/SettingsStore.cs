@@ -93,9 +93,18 @@ namespace SelnoNor.App.Core.Storage
             await _lock.WaitAsync();
             try
             {
-                var data = File.Exists(_filePath)
-                    ? JsonSerializer.Deserialize<SettingsData>(await File.ReadAllTextAsync(_filePath), JsonOptions) ?? new SettingsData()
-                    : new SettingsData();
+                SettingsData data;
+                try
+                {
+                    data = File.Exists(_filePath)
+                        ? JsonSerializer.Deserialize<SettingsData>(await File.ReadAllTextAsync(_filePath), JsonOptions) ?? new SettingsData()
+                        : new SettingsData();
+                }
+                catch (JsonException)
+                {
+                    // A corrupt file reads as the defaults, as in ReadAsync, and this save replaces it.
+                    data = new SettingsData();
+                }
                 mutate(data);
                 await File.WriteAllTextAsync(_filePath, JsonSerializer.Serialize(data, JsonOptions));
             }

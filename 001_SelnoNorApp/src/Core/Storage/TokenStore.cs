@@ -99,7 +99,18 @@ namespace SelnoNor.App.Core.Storage
             }
         }
 
-        private TokenData Read() => ReadLocked();
+        private TokenData Read()
+        {
+            _lock.Wait();
+            try
+            {
+                return ReadLocked();
+            }
+            finally
+            {
+                _lock.Release();
+            }
+        }
 
         private async Task<TokenData> ReadAsync()
         {

@@ -107,6 +107,11 @@ public sealed class VpnController : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
+            // An engine that came up but failed the handshake check is stopped too.
+            if (_engine.State == VpnConnectionState.Connected)
+            {
+                try { await _engine.DisconnectAsync(); } catch { /* движок уже мог упасть */ }
+            }
             State = VpnConnectionState.Error;
             ActiveServer = null;
             // A cancellation, by the caller's token or the 90-second deadline, is reported as a
@@ -154,9 +159,9 @@ public sealed class VpnController : ObservableObject, IDisposable
         StopStatsPolling();
         try
         {
-            // Disconnecting and Error are skipped; only a live or starting tunnel is torn down on
-            // exit.
-            if (State is VpnConnectionState.Connected or VpnConnectionState.Connecting)
+            // Error is included: its engine may still be up when stopping it failed. Only
+            // Disconnecting is skipped.
+            if (State is VpnConnectionState.Connected or VpnConnectionState.Connecting or VpnConnectionState.Error)
             {
                 await _engine.DisconnectAsync();
             }
@@ -207,28 +212,39 @@ public sealed class VpnController : ObservableObject, IDisposable
         _statsTask = Task.Run(async () =>
         {
             var ct = _statsCts.Token;
-            // The loop also ends once State leaves Connected, for example after DisconnectAsync.
-            while (!ct.IsCancellationRequested && State == VpnConnectionState.Connected)
+            try
             {
-                Traffic = await _engine.GetStatisticsAsync(ct);
-                try
+                // The loop also ends once State leaves Connected, for example after DisconnectAsync.
+                while (!ct.IsCancellationRequested && State == VpnConnectionState.Connected)
                 {
-                    await Task.Delay(StatsIntervalMs, ct);
-                }
-                catch (TaskCanceledException)
-                {
-                    break;
-                }
+                    Traffic = await _engine.GetStatisticsAsync(ct);
+                    try
+                    {
+                        await Task.Delay(StatsIntervalMs, ct);
+                    }
+                    catch (TaskCanceledException)
+                    {
+                        break;
+                    }
 
-                // Если движок умер — выходим из цикла опроса и уводим контроллер в Error, чтобы UI не врал.
-                if (!await _engine.IsAliveAsync(ct))
-                {
-                    await _engine.DisconnectAsync(ct);
-                    Traffic = new VpnTraffic();
-                    State = VpnConnectionState.Error;
-                    StopStatsPolling();
-                    break;
+                    // Если движок умер — выходим из цикла опроса и уводим контроллер в Error, чтобы UI не врал.
+                    if (!await _engine.IsAliveAsync(ct))
+                    {
+                        await _engine.DisconnectAsync(ct);
+                        Traffic = new VpnTraffic();
+                        State = VpnConnectionState.Error;
+                        StopStatsPolling();
+                        break;
+                    }
                 }
+            }
+            catch (Exception) when (!ct.IsCancellationRequested)
+            {
+                // Движок перестал отвечать — тоже Error, а не вечный «Подключён».
+                try { await _engine.DisconnectAsync(); } catch { /* движок уже мог упасть */ }
+                Traffic = new VpnTraffic();
+                State = VpnConnectionState.Error;
+                StopStatsPolling();
             }
         }, _statsCts.Token);
     }

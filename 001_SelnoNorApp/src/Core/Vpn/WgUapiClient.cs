@@ -65,17 +65,17 @@ internal sealed class WgUapiClient : IDisposable
         timeoutCts.CancelAfter(timeout);
         var local = timeoutCts.Token;
 
-        using var pipe = new NamedPipeClientStream(".", _pipePath, PipeDirection.InOut, PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(local);
-
-        var requestBytes = Encoding.UTF8.GetBytes(request);
-        await pipe.WriteAsync(requestBytes, local);
-        await pipe.FlushAsync(local);
-
         var sb = new StringBuilder();
         var buffer = new byte[16 * 1024];
         try
         {
+            using var pipe = new NamedPipeClientStream(".", _pipePath, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await pipe.ConnectAsync(local);
+
+            var requestBytes = Encoding.UTF8.GetBytes(request);
+            await pipe.WriteAsync(requestBytes, local);
+            await pipe.FlushAsync(local);
+
             int read;
             do
             {
