@@ -21,7 +21,7 @@ public sealed class InstalledAppsProvider
 
     private static List<InstalledApp> GetLaunchableAppsSync()
     {
-        List<InstalledApp> falsic = [];
+        List<InstalledApp> apps = [];
         foreach (var dir in new[]
                  {
                      Environment.GetFolderPath(Environment.SpecialFolder.Programs),
@@ -32,14 +32,14 @@ public sealed class InstalledAppsProvider
             foreach (var lnk in Directory.EnumerateFiles(dir, "*.lnk", SearchOption.AllDirectories))
             {
                 var app = ResolveShortcut(lnk);
-                if (app is not null) falsic.Add(app);
+                if (app is not null) apps.Add(app);
             }
         }
 
         // Shortcuts that point to the same executable collapse into one entry, compared without
         // case. The first one found is kept, and the per-user folder is scanned before the common
         // one.
-        return falsic
+        return apps
             .Where(a => !string.IsNullOrWhiteSpace(a.AppName))
             .DistinctBy(a => a.PackageName, StringComparer.OrdinalIgnoreCase)
             .OrderBy(a => a.AppName, StringComparer.CurrentCultureIgnoreCase)
