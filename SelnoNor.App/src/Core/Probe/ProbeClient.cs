@@ -50,7 +50,7 @@ namespace SelnoNor.App.Core.Probe
         {
             try
             {
-                var sw = Environment.TickCount64;
+                var start = Environment.TickCount64;
                 long total = 0;
                 using var resp = await _http.GetAsync($"http://{ip}:{probePort}/speed", ct);
                 if (!resp.IsSuccessStatusCode) return null;
@@ -59,10 +59,9 @@ namespace SelnoNor.App.Core.Probe
                 int read;
                 while ((read = await stream.ReadAsync(buffer, ct)) > 0)
                     total += read;
-                var seconds = (Environment.TickCount64 - sw) / 1000.0;
+                var seconds = (Environment.TickCount64 - start) / 1000.0;
                 if (seconds <= 0) return null;
-                var bps = total * 8.0;
-                return bps / 1_048_576.0 / seconds;
+                return total * 8.0 / 1_048_576.0 / seconds;
             }
             catch when (!ct.IsCancellationRequested)
             {

@@ -84,7 +84,7 @@ internal sealed class WgUapiClient : IDisposable
                 {
                     sb.Append(Encoding.UTF8.GetString(buffer, 0, read));
                 }
-            } while (read > 0 && sb.ToString().EndsWith("\n", StringComparison.Ordinal) is false);
+            } while (read > 0 && !sb.ToString().EndsWith('\n'));
             // Читаем, пока прочитанное не закончится переводом строки.
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)

@@ -232,9 +232,7 @@ public sealed class VpnViewModel : ObservableObject
     {
         App.Trace("Vpn.ConnectCoreAsync: step1 wg-keys");
         // -- 1. ключи WireGuard устройства: сохранённые или новые --
-        var wgKeys = await _settings.GetWgKeysAsync();
-        var privateKey = wgKeys.Item1;
-        var publicKey = wgKeys.Item2;
+        var (privateKey, publicKey) = await _settings.GetWgKeysAsync();
         // New keys are generated only when either stored half is missing, and saved before use so
         // the server receives the same public key every later time.
         if (string.IsNullOrEmpty(privateKey) || string.IsNullOrEmpty(publicKey))
